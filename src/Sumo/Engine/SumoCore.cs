@@ -602,9 +602,9 @@ namespace Sumo.Engine
       // The event is raised before the native call, so handlers see every non-blocking command,
       // including the "exit" sent by Stop. The blocking variant does not raise it.
       if (BeforeCommandSent != null) BeforeCommandSent(this, new StringEventArgs(command));
-      // Strings are passed as UTF-8 bytes pinned only for the call. GetBytes adds no terminating
-      // zero, so the native side reads past the array unless the bytes after it happen to be zero.
-      fixed (byte* p = _encoding.GetBytes(command))
+      // Strings are passed as UTF-8 bytes pinned only for the call, with the terminating zero the
+      // native side reads up to.
+      fixed (byte* p = _encoding.GetBytes(command + "\0"))
       {
         SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Send command: " + command);
         SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_command_send(_corehandle, p);");
@@ -721,7 +721,7 @@ namespace Sumo.Engine
     /// <returns>String value</returns>
     public unsafe string CSumo_Var_Get(string var)
     {
-      fixed (byte* p = _encoding.GetBytes(var))
+      fixed (byte* p = _encoding.GetBytes(var + "\0"))
       {
         return PtrToString(csumo_var_get(_corehandle,(IntPtr)p));
       }
@@ -898,7 +898,7 @@ namespace Sumo.Engine
 		/// <returns>0 for success</returns>
 		unsafe int CSumo_Model_Load(string model)
 		{
-			fixed (byte* p = _encoding.GetBytes(model))
+			fixed (byte* p = _encoding.GetBytes(model + "\0"))
 			{
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Loading model: " + model + " ...");
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_model_load(_corehandle, p);");
@@ -933,7 +933,7 @@ namespace Sumo.Engine
 			if (fileName == null) return false;
 			else
 			{
-				fixed (byte* p = _encoding.GetBytes(fileName))
+				fixed (byte* p = _encoding.GetBytes(fileName + "\0"))
 				{
 					SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Checking license file: " + fileName);
 					SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_license_is_valid(_corehandle, p);");
