@@ -180,15 +180,6 @@ static const char *hand_back(char **slot, char *text)
     return text;
 }
 
-static char *names(core *c, unsigned char delimiter)
-{
-    char *list = strdup("");
-    pthread_mutex_lock(&c->lock);
-    for (int i = 0; i < c->nvars; i++) list = append(list, c->vars[i].name, i + 1 < c->nvars ? delimiter : 0);
-    pthread_mutex_unlock(&c->lock);
-    return list;
-}
-
 void *csumo_create(void)
 {
     core *c = calloc(1, sizeof(core));
@@ -258,8 +249,9 @@ const char *csumo_messages_get_all(void *handle, char delimiter)
 const char *csumo_get_variables(void *handle, unsigned char delimiter)
 {
     core *c = handle;
-    char *list = names(c, delimiter);
+    char *list = strdup("");
     pthread_mutex_lock(&c->lock);
+    for (int i = 0; i < c->nvars; i++) list = append(list, c->vars[i].name, i + 1 < c->nvars ? delimiter : 0);
     const char *result = hand_back(&c->returned_names, list);
     pthread_mutex_unlock(&c->lock);
     return result;
