@@ -1,9 +1,9 @@
 /*
- * Stand-in for the native Sumo core (sumocore.dll), which cannot be had here. It exports the 36
+ * Stand-in for the native Sumo core (sumocore.dll), which cannot be had here. It exports the 37
  * names that SumoCore.LoadCore binds, each with the signature of its delegate in SumoCore.cs.
  * Its model is a text file, one "NAME VALUE" line a variable, and its commands are the few a
- * SumoCmd run sends: set, mode, execute, message, run and exit. The licence check always
- * refuses. Built with gcc as a shared object by stubs/install.sh.
+ * SumoCmd run sends: set, mode, execute, message, run and exit; csumo_kill stops it at once.
+ * The licence check always refuses. Built with gcc as a shared object by stubs/install.sh.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -107,7 +107,7 @@ static void run_statement(core *c, char *s)
     } else if (strncmp(s, "message ", 8) == 0) {
         post(c, s + 8);
     } else if (strcmp(s, "run") == 0) {
-        while (get(c, "Sumo__Time") < get(c, "Sumo__StopTime")) {
+        while (!c->exited && get(c, "Sumo__Time") < get(c, "Sumo__StopTime")) {
             set(c, "Sumo__Time", get(c, "Sumo__Time") + 1);
             if (c->datacomm) c->datacomm(c);
         }
@@ -139,8 +139,12 @@ static void *session(void *handle)
     core *c = handle;
     while (!c->exited) {
         pthread_mutex_lock(&c->lock);
-        while (!c->first) pthread_cond_wait(&c->changed, &c->lock);
+        while (!c->first && !c->exited) pthread_cond_wait(&c->changed, &c->lock);
         command *next = c->first;
+        if (!next) {
+            pthread_mutex_unlock(&c->lock);
+            break;
+        }
         c->first = next->next;
         if (!c->first) c->last = NULL;
         pthread_mutex_unlock(&c->lock);
@@ -169,7 +173,7 @@ static void queue_command(core *c, const char *text, int wait)
     c->last = cmd;
     long number = ++c->sent;
     pthread_cond_broadcast(&c->changed);
-    while (wait && c->done < number) pthread_cond_wait(&c->changed, &c->lock);
+    while (wait && !c->exited && c->done < number) pthread_cond_wait(&c->changed, &c->lock);
     pthread_mutex_unlock(&c->lock);
 }
 
@@ -288,6 +292,17 @@ short csumo_license_is_valid(void *handle, const char *file) { return 0; }
 
 void csumo_destroy(void *handle) { free(handle); }
 void csumo_force_quit(void *handle) {}
+
+/* Stops the session: no further statement runs, and waiting callers are woken. */
+void csumo_kill(void *handle)
+{
+    core *c = handle;
+    pthread_mutex_lock(&c->lock);
+    c->exited = 1;
+    pthread_cond_broadcast(&c->changed);
+    pthread_mutex_unlock(&c->lock);
+}
+
 void csumo_set_initial_mode(void *handle, const char *mode) {}
 int csumo_model_unload(void *handle) { return 0; }
 double csumo_var_get_time_double(void *handle) { return 0; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Ionic.Zip;
@@ -113,12 +114,35 @@ namespace SumoCmd.Tests
         [Fact]
         public void InitModelMakesTheModelVariablesKnown()
         {
-            Call("LoadProject", Project("f.zip", "sumoproject.dll", "Model__Speed 3\n"));
+            Call("LoadProject", Project("f.zip", "sumoproject.dll", "Model__Speed 3\nLoad 7\n"));
 
             Assert.Equal(InitModelReturnVal.OK, _core.InitModel(ModelPath, true));
 
-            Assert.Equal(new[] { "Sumo__Time", "Sumo__StopTime", "Model__Speed" }, _core.Variables.Keys);
+            Assert.Equal(new[] { "Sumo__Time", "Sumo__StopTime", "Model__Speed", "Load" }, _core.Variables.Keys);
+            Assert.Equal(new[] { "Time", "StopTime", "Speed", "Load" }, _core.Variables.Values.Select(v => v.Name));
+            Assert.Equal(CType_e.REAL, _core.CSumo_Get_Variable_Types(4)[2]);
             Assert.Equal("3", _core.CSumo_Var_Get("Model__Speed"));
+            // 24 bytes, so no zero of the runtime's own follows the command.
+            _core.CSumo_Command_Send_Blocking("set Model__Speed 5      ");
+            Assert.Equal("5", _core.CSumo_Var_Get("Model__Speed"));
+        }
+
+        [Fact]
+        public void TheCoreReportsTheFinishWithoutAMessageHandlerAndStopsWhenKilled()
+        {
+            var core = new SumoCore();
+            int finished = 0;
+            core.SimFinished += (sender, e) => finished++;
+            Assert.True(core.LoadCore(_install.CorePath));
+            Call("LoadProject", Project("k.zip", "sumoproject.dll", "Model__Speed 3\n"));
+            Assert.Equal(InitModelReturnVal.OK, core.InitModel(ModelPath, false));
+
+            core.CSumo_Command_Send("set Sumo__StopTime 2; run;");
+            Assert.Equal(1, finished);
+
+            core.CSumo_Kill();
+            core.CSumo_Command_Send("set Model__Speed 5;");
+            Assert.Equal("3", core.CSumo_Var_Get("Model__Speed"));
         }
 
         [Fact]

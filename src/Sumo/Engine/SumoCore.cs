@@ -501,7 +501,7 @@ namespace Sumo.Engine
 						if (newvar.Type == CType_e.REALARRAY)
 						{
 							// Get size
-							fixed (byte* checkStr1 = _encoding.GetBytes(newvar.FullName))
+							fixed (byte* checkStr1 = _encoding.GetBytes(newvar.FullName + "\0"))
 							{
 								newvar.Sizes.Add(csumo_var_get_pvtarray_size(_corehandle, (IntPtr)checkStr1));
 							}
@@ -519,9 +519,9 @@ namespace Sumo.Engine
 						newvar.ArrayIndex = -1;
 					}
 					// Short name is the part after the last delimiter, e.g. "a__b__c" with "__"
-					// gives "c". With no delimiter LastIndexOf gives -1 and, for a two-character
-					// delimiter, the first character is dropped.
-					newvar.FormattedName = newvar.Name = name.Substring(name.LastIndexOf(NameSpaceDelimiter) + NameSpaceDelimiter.Length);
+					// gives "c"; a name with no delimiter is its own short name.
+					int last = name.LastIndexOf(NameSpaceDelimiter);
+					newvar.FormattedName = newvar.Name = last < 0 ? name : name.Substring(last + NameSpaceDelimiter.Length);
 					// Position in the core's variable list, used as the pos argument of the *_Pos
 					// value getters.
 					newvar.NameIndex = id;
@@ -560,7 +560,7 @@ namespace Sumo.Engine
       {
         // The comparison relies on the order of ModelLoadedStatus values, with every state from
         // Loaded upward counting as loaded.
-        if (_cores[handle].ModelLoaded >= ModelLoadedStatus.Loaded && _cores[handle].CoreMessages != null )
+        if (_cores[handle].ModelLoaded >= ModelLoadedStatus.Loaded)
         {
           if (_cores[handle].SimFinished != null) _cores[handle].SimFinished(_cores[handle], EventArgs.Empty);
         }
@@ -617,7 +617,7 @@ namespace Sumo.Engine
 		/// <param name="command">Command</param>
 		public unsafe void CSumo_Command_Send_Blocking(string command)
 		{
-			fixed (byte* p = _encoding.GetBytes(command))
+			fixed (byte* p = _encoding.GetBytes(command + "\0"))
 			{
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Send command: " + command);
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_command_send_blocking(_corehandle, p);");
@@ -627,7 +627,8 @@ namespace Sumo.Engine
 		/// <summary>
 		/// Create core instance, and send message on #
 		/// </summary>
-		private void CSumo_Start_Core_Session(bool separatethread)
+		/// <returns>False if the start call threw</returns>
+		private bool CSumo_Start_Core_Session(bool separatethread)
 		{
 			try
 			{
@@ -638,10 +639,12 @@ namespace Sumo.Engine
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_start_core_session(_corehandle, separatethread1);");
 				csumo_start_core_session(_corehandle, separatethread1);
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Start core session call returned");
+				return true;
 			}
 			catch (Exception e)
 			{
 				SumoLogger.LogException(e);
+				return false;
 			}
 		}
 
@@ -769,9 +772,8 @@ namespace Sumo.Engine
         int* przut = csumo_get_variable_types(_corehandle, psize);
         for (int i = 0; i < numvar; i++)
         {
-          // Unlike FillVariableDictionary, type 0 is mapped to Unknown here, so the two give
-          // different results for that type.
-          if (przut[i]>0 && przut[i] < 5)
+          // Types 0 to 4 are known, as in FillVariableDictionary.
+          if (przut[i]>=0 && przut[i] < 5)
             types[i] = (CType_e)przut[i];
           else
             types[i] = CType_e.Unknown;
@@ -786,7 +788,7 @@ namespace Sumo.Engine
     /// <returns>Unit string</returns>
     public unsafe string CSumo_Model_Get_Variable_Info_Unit(string variable)
     {
-      fixed (byte* p = _encoding.GetBytes(variable))
+      fixed (byte* p = _encoding.GetBytes(variable + "\0"))
       {
         SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_model_get_variable_info_unit(_corehandle, p);");
         string _res = PtrToString(csumo_model_get_variable_info_unit(_corehandle, (IntPtr)p));
@@ -864,7 +866,7 @@ namespace Sumo.Engine
 		/// <param name="mode">Mode name</param>
 		public unsafe void CSumo_Set_Initial_Mode(string mode)
 		{
-			fixed (byte* p = _encoding.GetBytes(mode))
+			fixed (byte* p = _encoding.GetBytes(mode + "\0"))
 			{
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Setting core initial mode: " + mode + " ...");
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_wset_initial_mode(_corehandle, p);");
@@ -1004,11 +1006,13 @@ namespace Sumo.Engine
 		{
 			CoreLoaded = false;
 			ModelLoaded = ModelLoadedStatus.NotLoaded;
-			// Reloading first asks a running core to exit and waits, but does not free the earlier
-			// library; its handle is replaced below.
+			// Reloading first asks a running core to exit and waits, then destroys its handle and
+			// frees the earlier library.
 			if (pDll != IntPtr.Zero)
 			{
 				Stop();
+				CSumo_Destroy();
+				FreeCore();
 			}
 			SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Loading core: " + path);
 			ModelFile = path;
@@ -1052,6 +1056,7 @@ namespace Sumo.Engine
 				csumo_model_load = (csumo_model_load_f)NativeMethods.GetFunction(pDll, "csumo_model_load", typeof(csumo_model_load_f));
 				csumo_model_unload = (csumo_model_unload_f)NativeMethods.GetFunction(pDll, "csumo_model_unload", typeof(csumo_model_unload_f));
 				csumo_force_quit = (csumo_handled_f)NativeMethods.GetFunction(pDll, "csumo_force_quit", typeof(csumo_handled_f));
+				csumo_kill = (csumo_handled_f)NativeMethods.GetFunction(pDll, "csumo_kill", typeof(csumo_handled_f));
 				csumo_license_is_valid = (csumo_license_is_valid_f)NativeMethods.GetFunction(pDll, "csumo_license_is_valid", typeof(csumo_license_is_valid_f));
 				csumo_license_is_valid_details = (csumo_license_info_f)NativeMethods.GetFunction(pDll, "csumo_license_is_valid_details", typeof(csumo_license_info_f));
 				csumo_license_machine_identification_code = (csumo_license_info_f)NativeMethods.GetFunction(pDll, "csumo_license_machine_identification_code", typeof(csumo_license_info_f));
@@ -1189,7 +1194,11 @@ namespace Sumo.Engine
 			CSumo_Datacomm_Register(_corecallback);
 			CSumo_Message_Register(_coremessagecallback);
 			CSumo_SimulationFinished_Register(_coresimfinishedcallback);
-			CSumo_Start_Core_Session(separatethread);
+			if (!CSumo_Start_Core_Session(separatethread))
+			{
+				FatalLoadingError("Core session could not be started.");
+				return InitModelReturnVal.MODELLOADFAILED;
+			}
 
 			// Busy-waits until ProcessMessages sees the marker message and clears _pendingInit; if
 			// the core never sends it, this loop never ends. It relies on the message callback
@@ -1338,7 +1347,7 @@ namespace Sumo.Engine
 		/// <returns></returns>
 		private unsafe List<string> CSumo_Var_Get_Dimension_Variables(string name)
 		{
-			fixed (byte* p = _encoding.GetBytes(name))
+			fixed (byte* p = _encoding.GetBytes(name + "\0"))
 			{
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_var_get_dimension_variables(_corehandle, \"{0}\", 124);",name);
 				// Passes '|' to the core and splits on 124, the same character, so both sides

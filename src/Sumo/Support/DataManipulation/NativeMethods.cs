@@ -93,11 +93,11 @@ namespace Sumo.Support.DataManipulation
 
         public const int WM_USER = 0x400;
         /// <summary>
-        /// Rich edit text-mode messages: EM_SETTEXTMODE is 0x400 + 81 = 0x451, and it takes TM_*
+        /// Rich edit text-mode messages: EM_SETTEXTMODE is 0x400 + 89 = 0x459, and it takes TM_*
         /// flags combined with OR, one from each pair.
         /// </summary>
-        public const int EM_SETTEXTMODE = (WM_USER + 81);
-        public const int EM_GETTEXTMODE = (WM_USER + 82);
+        public const int EM_SETTEXTMODE = (WM_USER + 89);
+        public const int EM_GETTEXTMODE = (WM_USER + 90);
 
         [DllImport("user32.dll")]
         public static extern IntPtr SendMessage(IntPtr hWnd, int wMsg, IntPtr wParam, IntPtr lParam);

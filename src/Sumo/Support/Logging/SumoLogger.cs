@@ -61,6 +61,8 @@ namespace Sumo.Support.Logging
             }
             catch (Exception e)
             {
+                // A writer that opened is closed, even if flushing the banner fails again.
+                try { if (_writer != null) _writer.Close(); } catch (Exception) { }
                 _writer = null;
                 throw new System.IO.IOException(string.Format("Unable to open logging in file '{0}'", filePath), e);
             }
@@ -73,7 +75,7 @@ namespace Sumo.Support.Logging
 
         /// <summary>
         /// Errors are swallowed, including the null writer when Init never ran, so shutdown cannot
-        /// fail on logging. The writer is not set back to null afterwards.
+        /// fail on logging. The writer is set back to null, so later log calls do nothing.
         /// </summary>
         public static void Close()
         {
@@ -86,6 +88,7 @@ namespace Sumo.Support.Logging
             {
 
             }
+            _writer = null;
         }
 
         // trace
