@@ -61,9 +61,9 @@ namespace Sumo.Support.Logging
             }
             catch (Exception e)
             {
-                // A writer that opened is closed, even if flushing the banner fails again.
-                try { if (_writer != null) _writer.Close(); } catch (Exception) { }
-                _writer = null;
+                // A writer that opened is closed and set back to null, even if flushing the banner
+                // fails again.
+                Close();
                 throw new System.IO.IOException(string.Format("Unable to open logging in file '{0}'", filePath), e);
             }
         }
