@@ -477,12 +477,12 @@ namespace Sumo.Engine
 			fixed (int* psize = new int[1])
 			{
 				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_get_variable_types(_corehandle, psize); [B]");
-				int* przut = csumo_get_variable_types(_corehandle, psize);
+				int* rawTypes = csumo_get_variable_types(_corehandle, psize);
 				int id = 0;
 				// Per-type counters: ArrayIndex is the position of a variable among variables of
-				// the same raw type, e.g. the third REAL found gets ArrayIndex 2. Five slots match
-				// the accepted type range 0 to 4.
-				int[] typecount = new int[5];
+				// the same raw type, e.g. the third REAL found gets ArrayIndex 2. One slot for each
+				// accepted type, 0 to 4.
+				int[] typecount = new int[(int)CType_e.NumOfTypes];
 				for (int i = 0; i < typecount.Length; i++)
 					typecount[i] = 0;
 				foreach (string name in names)
@@ -490,20 +490,20 @@ namespace Sumo.Engine
 					Variable newvar = new Variable(this);
 					newvar.FullName = name;
 					newvar.FullNameWithSumoSymbol = names_sumosymbol[id];
-					newvar.intType = przut[id];
+					newvar.intType = rawTypes[id];
 					newvar.Owner = this;
-					if (przut[id] >= 0 && przut[id]<5)
+					if (rawTypes[id] >= 0 && rawTypes[id] < (int)CType_e.NumOfTypes)
 					{
-						newvar.Type = (CType_e)przut[id];
+						newvar.Type = (CType_e)rawTypes[id];
 						// Counted by the raw type, before a one-element REALARRAY is turned into
 						// REAL below, so such a variable still uses a REALARRAY slot.
-						newvar.ArrayIndex = typecount[przut[id]]++;
+						newvar.ArrayIndex = typecount[rawTypes[id]]++;
 						if (newvar.Type == CType_e.REALARRAY)
 						{
 							// Get size
-							fixed (byte* checkStr1 = _encoding.GetBytes(newvar.FullName + "\0"))
+							fixed (byte* p = _encoding.GetBytes(newvar.FullName + "\0"))
 							{
-								newvar.Sizes.Add(csumo_var_get_pvtarray_size(_corehandle, (IntPtr)checkStr1));
+								newvar.Sizes.Add(csumo_var_get_pvtarray_size(_corehandle, (IntPtr)p));
 							}
 							newvar.DimensionVariables.AddRange(CSumo_Var_Get_Dimension_Variables(newvar.FullName));
 							// If size = 1 and dimension variables = 0 => it's a scalar
@@ -632,12 +632,12 @@ namespace Sumo.Engine
 		{
 			try
 			{
-				short separatethread1 = 0;
-				if (separatethread) separatethread1 = 1;
+				short septhread = 0;
+				if (separatethread) septhread = 1;
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Starting core session" + 
                     ((separatethread)?" (separate thread)":""));
-				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_start_core_session(_corehandle, separatethread1);");
-				csumo_start_core_session(_corehandle, separatethread1);
+				SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_start_core_session(_corehandle, septhread);");
+				csumo_start_core_session(_corehandle, septhread);
 				SumoLogger.LogDebug(LogCategory.CORE_COMMUNICATION, "Start core session call returned");
 				return true;
 			}
@@ -769,12 +769,12 @@ namespace Sumo.Engine
       fixed (int* psize = new int[1])
       {
         SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_get_variable_types(_corehandle, psize); [A]");
-        int* przut = csumo_get_variable_types(_corehandle, psize);
+        int* rawTypes = csumo_get_variable_types(_corehandle, psize);
         for (int i = 0; i < numvar; i++)
         {
           // Types 0 to 4 are known, as in FillVariableDictionary.
-          if (przut[i]>=0 && przut[i] < 5)
-            types[i] = (CType_e)przut[i];
+          if (rawTypes[i]>=0 && rawTypes[i] < (int)CType_e.NumOfTypes)
+            types[i] = (CType_e)rawTypes[i];
           else
             types[i] = CType_e.Unknown;
         }
@@ -791,8 +791,7 @@ namespace Sumo.Engine
       fixed (byte* p = _encoding.GetBytes(variable + "\0"))
       {
         SumoLogger.LogTrace(LogCategory.CORE_COMMUNICATION, "csumo_model_get_variable_info_unit(_corehandle, p);");
-        string _res = PtrToString(csumo_model_get_variable_info_unit(_corehandle, (IntPtr)p));
-        return _res;
+        return PtrToString(csumo_model_get_variable_info_unit(_corehandle, (IntPtr)p));
       }
     }
 
