@@ -118,7 +118,7 @@ namespace SumoCmd
         static void InitInstallLoc()
         {
             SumoLogger.RegistryVersion = "Sumo21";
-            //find install loca byk reading registry
+            //find install location by reading registry
             _installPath = (string)Registry.GetValue(String.Format("HKEY_CURRENT_USER\\SOFTWARE\\Zenlania\\{0}\\PATHS", SumoLogger.RegistryVersion), "INST", null);
 
             if (string.IsNullOrEmpty(_installPath))
